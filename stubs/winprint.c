@@ -7,6 +7,7 @@
  */
 #include <dirent.h>
 #include <pthread.h>
+#include <stddef.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -49,7 +50,7 @@ static const Paper Papers[] = {
     { 11, "A5", 1480, 2100 }, { 257, "10 x 15", 1016, 1524 } };
 enum { PaperCount = sizeof(Papers) / sizeof(Papers[0]) };
 
-typedef struct { char name[256]; } Printer;
+typedef struct { wchar name[256]; } Printer;
 
 typedef struct Dc
 {
@@ -96,22 +97,6 @@ static void Widen(const char *text, wchar *out, int size)
     out[n] = 0;
 }
 
-static void Narrow(const wchar *text, char *out, int size)
-{
-    int n = 0;
-    for (; text && *text && n < size - 4; text++)
-    {
-        if (*text < 0x80) { out[n++] = (char)*text; }
-        else if (*text < 0x800) { out[n++] = (char)(0xc0 | *text >> 6); out[n++] = (char)(0x80 | (*text & 0x3f)); }
-        else
-        {
-            out[n++] = (char)(0xe0 | *text >> 12); out[n++] = (char)(0x80 | (*text >> 6 & 0x3f));
-            out[n++] = (char)(0x80 | (*text & 0x3f));
-        }
-    }
-    out[n] = 0;
-}
-
 static uint16_t U16(const uint8_t *mode, int offset) { uint16_t v; memcpy(&v, mode + offset, 2); return v; }
 static void W16(uint8_t *mode, int offset, uint16_t v) { memcpy(mode + offset, &v, 2); }
 static uint32_t U32(const uint8_t *mode, int offset) { uint32_t v; memcpy(&v, mode + offset, 4); return v; }
@@ -152,7 +137,6 @@ static void Normalize(uint8_t *mode)
 static void DefaultMode(uint8_t *mode)
 {
     memset(mode, 0, DevModeSize);
-    Widen("StubPrinter", (wchar *)mode, 32);
     W16(mode, 64, 0x401); W16(mode, 68, DevModeSize); W16(mode, 70, 0);
     W16(mode, 78, 9); W16(mode, 84, 100); W16(mode, 86, 1); W32(mode, 188, 1);
     Normalize(mode);
@@ -171,7 +155,9 @@ static void Merge(uint8_t *mode, const uint8_t *input)
     if (fields & IcmMethod) { W32(mode, 188, U32(input, 188)); }
 }
 
-static int CloseDialog(pid_t thread, uint32_t seconds)
+/* Shows the settings dialog to the calling thread until a WM_CLOSE cancels it, or until the given
+   time, when it is confirmed. Answers whether it was cancelled. */
+static int ShowDialog(pid_t thread, uint32_t seconds)
 {
     Dialog own = { thread, 0 };
     struct timespec until;
@@ -190,7 +176,7 @@ int OpenPrinter(const wchar *name, void **printer, void *defaults)
     Printer *p = calloc(1, sizeof(Printer));
     (void)defaults;
     if (!p || !name) { free(p); return 0; }
-    Narrow(name, p->name, sizeof(p->name));
+    for (int i = 0; i < 255 && name[i]; i++) { p->name[i] = name[i]; }
     *printer = p;
     return 1;
 }
@@ -218,7 +204,7 @@ int DocumentProperties(void *parent, void *printer, const wchar *name, uint8_t *
     if (command & 4)
     {
         const char *wait = getenv("STUB_PRINTER_DIALOG_SECONDS");
-        if (CloseDialog((pid_t)syscall(SYS_gettid), wait && *wait ? (uint32_t)atoi(wait) : 5)) { return 2; }
+        if (ShowDialog((pid_t)syscall(SYS_gettid), wait && *wait ? (uint32_t)atoi(wait) : 5)) { return 2; }
     }
     if (command & 2)
     {
@@ -259,7 +245,7 @@ int GetPrinter(void *printer, int level, uint8_t *data, int size, int *needed)
     if (!data || size < *needed) { return 0; }
     memset(data, 0, (size_t)*needed);
     wchar *strings = (wchar *)(data + Fixed);
-    Widen(p->name, strings, Text);
+    memcpy(strings, p->name, sizeof(p->name));
     Widen(OutputFolder(), strings + Text, Text);
     Widen("PrinterBridge stand-in", strings + 2 * Text, Text);
     void **fields = (void **)data;
@@ -492,24 +478,25 @@ void *ResetDC(void *handle, const uint8_t *mode)
     return result;
 }
 
-int SetICMMode(void *handle, int mode)
+/* Sets one of the modes kept per context and answers the one before. */
+static int Exchange(void *handle, size_t field, int mode)
 {
     pthread_mutex_lock(&lock);
     Dc *dc = Find(handle);
-    int previous = dc ? dc->icm : 0;
-    if (dc && mode != 3) { dc->icm = mode; }
+    int previous = 0;
+    if (dc) { int *value = (int *)((char *)dc + field); previous = *value; *value = mode; }
     pthread_mutex_unlock(&lock);
     return previous;
 }
 
+int SetICMMode(void *handle, int mode)
+{
+    return Exchange(handle, offsetof(Dc, icm), mode);
+}
+
 int SetStretchBltMode(void *handle, int mode)
 {
-    pthread_mutex_lock(&lock);
-    Dc *dc = Find(handle);
-    int previous = dc ? dc->stretch : 0;
-    if (dc) { dc->stretch = mode; }
-    pthread_mutex_unlock(&lock);
-    return previous;
+    return Exchange(handle, offsetof(Dc, stretch), mode);
 }
 
 int SetBrushOrgEx(void *handle, int x, int y, void *previous)
