@@ -334,6 +334,15 @@ int GetDeviceCaps(void *handle, int index)
     return value;
 }
 
+static int Deleted(int job)
+{
+    for (int i = 0; i < deletedCount; i++)
+    {
+        if (deletedJobs[i] == job) { return 1; }
+    }
+    return 0;
+}
+
 /* Removes the pages of a job and remembers it, so that its next EndPage or EndDoc fails. */
 static void DeleteJob(int job)
 {
@@ -343,16 +352,7 @@ static void DeleteJob(int job)
         snprintf(path, sizeof(path), "%s/%d-%d.png", OutputFolder(), job, page);
         if (unlink(path) != 0) { break; }
     }
-    if (deletedCount < 64) { deletedJobs[deletedCount++] = job; }
-}
-
-static int Deleted(int job)
-{
-    for (int i = 0; i < deletedCount; i++)
-    {
-        if (deletedJobs[i] == job) { return 1; }
-    }
-    return 0;
+    if (!Deleted(job) && deletedCount < 64) { deletedJobs[deletedCount++] = job; }
 }
 
 int DeleteDC(void *handle)
