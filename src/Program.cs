@@ -641,9 +641,9 @@ public static class PrinterBridge
                     watcher.IsBackground = true;
                     watcher.Start();
                 }
-                int priterWidth = GetDeviceCaps(dc, 88), priterHeight = GetDeviceCaps(dc, 90);
+                int dpiX = GetDeviceCaps(dc, 88), dpiY = GetDeviceCaps(dc, 90);
                 int offsetX = GetDeviceCaps(dc, 112), offsetY = GetDeviceCaps(dc, 113);
-                Check(priterWidth > 0 && priterHeight > 0, "Драйвер не вернул разрешение печати.");
+                Check(dpiX > 0 && dpiY > 0, "Драйвер не вернул разрешение печати.");
                 for (int i = 0; i < request.pages.Length; i++)
                 {
                     if (Cancelled(request)) { return new { cancelled = true, pages = completed }; }
@@ -659,9 +659,9 @@ public static class PrinterBridge
                             "Драйвер не поддерживает смену длины отрезков в одном задании. Отключите объединение заданий.");
                         dc = previous; SetAbortProc(dc, callback);
                         selected = modeInfo[modeIndex];
-                        priterWidth = GetDeviceCaps(dc, 88); priterHeight = GetDeviceCaps(dc, 90);
+                        dpiX = GetDeviceCaps(dc, 88); dpiY = GetDeviceCaps(dc, 90);
                         offsetX = GetDeviceCaps(dc, 112); offsetY = GetDeviceCaps(dc, 113);
-                        Check(priterWidth > 0 && priterHeight > 0, "Драйвер не вернул разрешение отрезка.");
+                        Check(dpiX > 0 && dpiY > 0, "Драйвер не вернул разрешение отрезка.");
                     }
                     // Consecutive identical paths reuse the decoded image, so repeated copies are
                     // loaded only once.
@@ -686,8 +686,8 @@ public static class PrinterBridge
                         // Destination size comes from paper millimetres at device dpi. Drawing at
                         // minus the printable offset puts the image origin at the physical paper
                         // corner. Example: 210 mm at 600 dpi gives 4961 px.
-                        int destinationWidth = (int)Math.Round(Convert.ToDouble(selected["width"]) * priterWidth / 25.4);
-                        int destinationHeight = (int)Math.Round(Convert.ToDouble(selected["height"]) * priterHeight / 25.4);
+                        int destinationWidth = (int)Math.Round(Convert.ToDouble(selected["width"]) * dpiX / 25.4);
+                        int destinationHeight = (int)Math.Round(Convert.ToDouble(selected["height"]) * dpiY / 25.4);
                         // 0x00CC0020 is SRCCOPY. The usage value 0 means DIB_RGB_COLORS.
                         Check(StretchDIBits(dc, -offsetX, -offsetY, destinationWidth, destinationHeight,
                             0, 0, quickRaster.info.width, -quickRaster.info.height, quickRaster.bits,
@@ -699,8 +699,8 @@ public static class PrinterBridge
                         graphics.PageUnit = GraphicsUnit.Pixel;
                         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                         graphics.DrawImage(quickBitmap, new RectangleF(-offsetX, -offsetY,
-                            (float)(Convert.ToDouble(selected["width"]) * priterWidth / 25.4),
-                            (float)(Convert.ToDouble(selected["height"]) * priterHeight / 25.4)));
+                            (float)(Convert.ToDouble(selected["width"]) * dpiX / 25.4),
+                            (float)(Convert.ToDouble(selected["height"]) * dpiY / 25.4)));
                     }
                     Check(EndPage(dc) > 0, "Драйвер отменил печать страницы.");
                     completed++;
