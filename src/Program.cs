@@ -593,9 +593,9 @@ public static class PrinterBridge
                 }
             }
             bool started = false;
-            Image quickBitmap = null;
-            Raster quickRaster = null;
-            string quickPath = null;
+            Image loadedBitmap = null;
+            Raster loadedRaster = null;
+            string loadedPath = null;
             int completed = 0;
             ManualResetEvent done = new ManualResetEvent(false);
             Thread watcher = null;
@@ -654,10 +654,10 @@ public static class PrinterBridge
                         // ResetDC returns the DC handle on success. The abort procedure and device
                         // metrics are renewed because the new mode can change resolution and
                         // offsets.
-                        IntPtr previous = ResetDC(dc, modes[modeIndex]);
-                        Check(previous != IntPtr.Zero,
+                        IntPtr resetDc = ResetDC(dc, modes[modeIndex]);
+                        Check(resetDc != IntPtr.Zero,
                             "Драйвер не поддерживает смену длины отрезков в одном задании. Отключите объединение заданий.");
-                        dc = previous; SetAbortProc(dc, callback);
+                        dc = resetDc; SetAbortProc(dc, callback);
                         selected = modeInfo[modeIndex];
                         dpiX = GetDeviceCaps(dc, 88); dpiY = GetDeviceCaps(dc, 90);
                         offsetX = GetDeviceCaps(dc, 112); offsetY = GetDeviceCaps(dc, 113);
@@ -665,17 +665,17 @@ public static class PrinterBridge
                     }
                     // Consecutive identical paths reuse the decoded image, so repeated copies are
                     // loaded only once.
-                    if (file != quickPath)
+                    if (file != loadedPath)
                     {
-                        if (quickBitmap != null) { quickBitmap.Dispose(); }
-                        quickBitmap = null; quickRaster = null;
+                        if (loadedBitmap != null) { loadedBitmap.Dispose(); }
+                        loadedBitmap = null; loadedRaster = null;
                         if (request.appManagedColor)
                         {
                             using (Bitmap bitmap = (Bitmap)Image.FromFile(file, false))
-                            { quickRaster = BitmapRaster(bitmap); }
+                            { loadedRaster = BitmapRaster(bitmap); }
                         }
-                        else { quickBitmap = Image.FromFile(file); }
-                        quickPath = file;
+                        else { loadedBitmap = Image.FromFile(file); }
+                        loadedPath = file;
                     }
                     Check(StartPage(dc) > 0, "Не удалось начать страницу печати.");
                     if (request.appManagedColor)
@@ -690,15 +690,15 @@ public static class PrinterBridge
                         int destinationHeight = (int)Math.Round(Convert.ToDouble(selected["height"]) * dpiY / 25.4);
                         // 0x00CC0020 is SRCCOPY. The usage value 0 means DIB_RGB_COLORS.
                         Check(StretchDIBits(dc, -offsetX, -offsetY, destinationWidth, destinationHeight,
-                            0, 0, quickRaster.info.width, -quickRaster.info.height, quickRaster.bits,
-                            ref quickRaster.info, 0, 0x00CC0020) > 0,
+                            0, 0, loadedRaster.info.width, -loadedRaster.info.height, loadedRaster.bits,
+                            ref loadedRaster.info, 0, 0x00CC0020) > 0,
                             "Не удалось передать RGB-данные принтеру.");
                     }
                     else using (Graphics graphics = Graphics.FromHdc(dc))
                     {
                         graphics.PageUnit = GraphicsUnit.Pixel;
                         graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
-                        graphics.DrawImage(quickBitmap, new RectangleF(-offsetX, -offsetY,
+                        graphics.DrawImage(loadedBitmap, new RectangleF(-offsetX, -offsetY,
                             (float)(Convert.ToDouble(selected["width"]) * dpiX / 25.4),
                             (float)(Convert.ToDouble(selected["height"]) * dpiY / 25.4)));
                     }
@@ -732,7 +732,7 @@ public static class PrinterBridge
                 if (started) { AbortDoc(dc); }
                 // Keeps the delegate reachable until GDI can no longer call the abort procedure.
                 GC.KeepAlive(callback);
-                if (quickBitmap != null) { quickBitmap.Dispose(); }
+                if (loadedBitmap != null) { loadedBitmap.Dispose(); }
                 DeleteDC(dc); dc = IntPtr.Zero;
             }
         }
