@@ -183,9 +183,9 @@ public static class PrinterBridge
         // validates them.
         Marshal.WriteInt32(mode, 188, 1);
         Marshal.WriteInt32(mode, 72, Marshal.ReadInt32(mode, 72) | 0x800000);
-        // Mode 2|8 means input is taken from the buffer and output written back to it. Anything
-        // other than 1 is treated as a rejection.
-        Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, 2 | 8) == 1,
+        // InBuffer and OutBuffer mean input is taken from the buffer and output written back to it.
+        // Anything other than 1 is treated as a rejection.
+        Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, OutBuffer | InBuffer) == 1,
             "Драйвер не принял управление цветом приложения.");
     }
     static Raster BitmapRaster(Bitmap bitmap)
@@ -445,7 +445,7 @@ public static class PrinterBridge
         // the driver keys off the numeric size, not a stale form name.
         fields = (fields | 1 | 2 | 4 | 8 | 16) & ~0x10000; // orientation, paper, length, width and scale; no form name
         Marshal.WriteInt32(mode, 72, fields);
-        Check(DocumentProperties(IntPtr.Zero, printer, name, mode, mode, 2 | 8) == 1,
+        Check(DocumentProperties(IntPtr.Zero, printer, name, mode, mode, OutBuffer | InBuffer) == 1,
             "Драйвер отклонил размер печатного листа.");
     }
 
@@ -498,7 +498,7 @@ public static class PrinterBridge
         Marshal.WriteInt16(mode, 84, 100);
         int fields = Marshal.ReadInt32(mode, 72);
         Marshal.WriteInt32(mode, 72, fields | 0x0000100 | 0x0000010); // copies and scale
-        Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, 2 | 8) == 1,
+        Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, OutBuffer | InBuffer) == 1,
             "Не удалось применить число копий в драйвере.");
         ManagedMode(request, printer, mode);
         if (request.expectedWidth > 0 && request.expectedHeight > 0)
@@ -538,7 +538,7 @@ public static class PrinterBridge
                     Marshal.WriteInt16(pm, 86, 1); // one copy
                     Marshal.WriteInt16(pm, 84, 100);
                     Marshal.WriteInt32(pm, 72, Marshal.ReadInt32(pm, 72) | 0x0000100 | 0x0000010);
-                    Check(DocumentProperties(IntPtr.Zero, printer, request.printer, pm, pm, 2 | 8) == 1,
+                    Check(DocumentProperties(IntPtr.Zero, printer, request.printer, pm, pm, OutBuffer | InBuffer) == 1,
                         "Драйвер отклонил параметры отрезка.");
                     ManagedMode(request, printer, pm);
                     CheckEffectiveSize(request.printer, pm, pageMode.width, pageMode.height);
@@ -797,7 +797,7 @@ public static class PrinterBridge
             int needed = DocumentProperties(IntPtr.Zero, printer, request.printer, IntPtr.Zero, IntPtr.Zero, 0);
             Check(needed >= 220 && needed <= 1024 * 1024, "Драйвер вернул неверный размер настроек.");
             mode = Marshal.AllocHGlobal(needed);
-            Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, IntPtr.Zero, 2) == 1,
+            Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, IntPtr.Zero, OutBuffer) == 1,
                 "Не удалось прочитать настройки драйвера.");
             if (!string.IsNullOrEmpty(request.state))
             {
@@ -810,7 +810,7 @@ public static class PrinterBridge
                 Check(size == state.Length && BitConverter.ToUInt16(state, 68) >= 220,
                     "Неверный формат настроек драйвера.");
                 Marshal.Copy(state, 0, mode, state.Length);
-                Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, 2 | 8) == 1,
+                Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, OutBuffer | InBuffer) == 1,
                     "Не удалось восстановить настройки драйвера.");
             }
             string port = Port(printer);
@@ -842,9 +842,9 @@ public static class PrinterBridge
                     }, IntPtr.Zero);
                 }, null, 3000, Timeout.Infinite) : null;
                 int dialogResult;
-                // Mode 14 means prompt plus input and output buffers. A result of 2 means the user
-                // cancelled.
-                try { dialogResult = DocumentProperties(windowParent, printer, request.printer, mode, mode, 14); }
+                // Prompt shows the dialog over the input and output buffers. A result of 2 means the
+                // user cancelled.
+                try { dialogResult = DocumentProperties(windowParent, printer, request.printer, mode, mode, OutBuffer | Prompt | InBuffer); }
                 finally { if (dialogTest != null) { dialogTest.Dispose(); } }
                 // The process exits right away, so the finally blocks, including closing the
                 // printer and freeing the mode, do not run.
@@ -869,7 +869,7 @@ public static class PrinterBridge
                     fields |= 8 | 4; // paper width and length
                 }
                 Marshal.WriteInt32(mode, 72, fields);
-                Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, 2 | 8) == 1,
+                Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, OutBuffer | InBuffer) == 1,
                     "Драйвер отклонил выбранную бумагу.");
             }
             else if (request.action == "print") { return Print(request, printer, mode, port); }
