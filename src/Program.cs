@@ -496,8 +496,7 @@ public static class PrinterBridge
         // list, not from the driver.
         Marshal.WriteInt16(mode, 86, 1); // one copy
         Marshal.WriteInt16(mode, 84, 100);
-        int fields = Marshal.ReadInt32(mode, 72);
-        Marshal.WriteInt32(mode, 72, fields | 0x0000100 | 0x0000010); // copies and scale
+        Marshal.WriteInt32(mode, 72, Marshal.ReadInt32(mode, 72) | 0x0000100 | 0x0000010); // copies and scale
         Check(DocumentProperties(IntPtr.Zero, printer, request.printer, mode, mode, OutBuffer | InBuffer) == 1,
             "Не удалось применить число копий в драйвере.");
         ManagedMode(request, printer, mode);
@@ -898,8 +897,8 @@ public static class PrinterBridge
         try
         {
             string input = Console.In.ReadToEnd();
-            // Checked after the full read. This matches the serializer's 4 MiB limit.
-            Check(input.Length <= 4 * 1024 * 1024, "Слишком большое задание.");
+            // Checked after the full read, against the serializer's 4 MiB limit.
+            Check(input.Length <= Json.MaxJsonLength, "Слишком большое задание.");
             Console.WriteLine(Json.Serialize(Execute(Json.Deserialize<Request>(input))));
             return 0;
         }
