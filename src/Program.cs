@@ -436,7 +436,7 @@ public static class PrinterBridge
         Marshal.WriteInt16(mode, 84, 100);
         // Blanks the form-name field (32 UTF-16 characters starting at offset 102) so an old name
         // cannot override the size just written.
-        for (int offset = 78 + 24; offset < 78 + 88; offset += 2)
+        for (int offset = 102; offset < 102 + 64; offset += 2)
         {
             Marshal.WriteInt16(mode, offset, 0);
         }
