@@ -343,13 +343,19 @@ static int Deleted(int job)
     return 0;
 }
 
+/* The file of one printed page: <job>-<page>.png in the output folder. */
+static void PagePath(char *path, size_t size, int job, int page)
+{
+    snprintf(path, size, "%s/%d-%d.png", OutputFolder(), job, page);
+}
+
 /* Removes the pages of a job and remembers it, so that its next EndPage or EndDoc fails. */
 static void DeleteJob(int job)
 {
     char path[4096];
     for (int page = 1; ; page++)
     {
-        snprintf(path, sizeof(path), "%s/%d-%d.png", OutputFolder(), job, page);
+        PagePath(path, sizeof(path), job, page);
         if (unlink(path) != 0) { break; }
     }
     if (!Deleted(job) && deletedCount < 64) { deletedJobs[deletedCount++] = job; }
@@ -429,7 +435,7 @@ int EndPage(void *handle)
         {
             char path[4096];
             wchar file[4096];
-            snprintf(path, sizeof(path), "%s/%d-%d.png", OutputFolder(), dc->job, ++dc->page);
+            PagePath(path, sizeof(path), dc->job, ++dc->page);
             Widen(path, file, 4096);
             ok = GdipSaveImageToFile(dc->bitmap, file, &PngEncoder, NULL) == 0;
         }
